@@ -49,7 +49,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         /// </summary>
         public bool IsLeader()
         {
-            ClusterLeadership leadership = _leadership.Get();
+            LeadershipSnapshot leadership = _leadership.Get();
             if (leadership == null || string.IsNullOrWhiteSpace(leadership.Role))
             {
                 return false;
@@ -226,7 +226,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         /// </summary>
         private void ForwardToLeader(ReportAlertRequest req, string selfUnique, HostIdentity host)
         {
-            ClusterLeadership l = _leadership.Get();
+            LeadershipSnapshot l = _leadership.Get();
             string target = (l == null ? string.Empty : (l.LeaderTerminalId ?? string.Empty)).Trim();
             if (target.Length == 0)
             {

@@ -34,7 +34,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 RequireSsp = KioskInstallProfile.AnyRootHasComponent(deployRoots, "ssp")
                              || (endpoints != null && endpoints.Any(e => !string.IsNullOrWhiteSpace(e?.SspBaseUrl))),
                 RequireIntegration = KioskInstallProfile.AnyRootHasComponent(deployRoots, "integration")
-                                     || (endpoints != null && endpoints.Any(e => !string.IsNullOrWhiteSpace(e?.IikoIntegrationBaseUrl))),
+                                     || (endpoints != null && endpoints.Any(e => !string.IsNullOrWhiteSpace(e?.BraratroIntegrationBaseUrl))),
                 FrontViaCashServer = frontViaCashServer,
                 DeployRoots = deployRoots != null ? new List<string>(deployRoots) : new List<string>(),
             };

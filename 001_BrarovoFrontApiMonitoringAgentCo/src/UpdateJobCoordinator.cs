@@ -433,7 +433,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 },
                 endpoints: endpoints,
                 deployRoots: roots,
-                frontExpectedFromCash: lifecycle.FrontViaCashServer);
+                frontViaCashServer: lifecycle.FrontViaCashServer);
             if (health.Ok)
             {
                 if (job.Result.RolledBack)
@@ -595,7 +595,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 {
                     MonitoringId = snap.MonitoringId,
                     SspBaseUrl = e?.SspBaseUrl,
-                    IikoIntegrationBaseUrl = e?.IikoIntegrationBaseUrl,
+                    BraratroIntegrationBaseUrl = e?.IikoIntegrationBaseUrl,
                     CallerPluginModuleId = snap.CallerPluginModuleId,
                     UiPlatform = snap.UiPlatform
                 });

@@ -316,8 +316,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
 
             UpdateHostLifecycle.Start(lifecycle,
                 msg => Append(job, "starting", true, msg),
-                ensureSchedulerBootstrap: false,
-                startUiLast: !useKioskOps);
+                includeUi: !useKioskOps);
 
             UpdateHostLifecycle.WaitServicesReady(lifecycle, TimeSpan.FromSeconds(90),
                 msg => Append(job, "starting", true, msg));
@@ -435,8 +434,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             Append(job, "healthcheck", false, hc.Message);
             Append(job, "restarting_front", true, "Infra fail — Restart iikoFront…");
             UpdateFrontHost.Restart(lifecycle,
-                msg => Append(job, "restarting_front", true, msg),
-                cashServerWaitSeconds: 2);
+                msg => Append(job, "restarting_front", true, msg));
             UpdateHostLifecycle.WaitServicesReady(lifecycle, TimeSpan.FromSeconds(60),
                 msg => Append(job, "starting", true, msg));
             hc = UpdateInfraHealthcheck.Wait(job.Endpoints, TimeSpan.FromSeconds(120),
@@ -497,8 +495,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     var useKioskOps = UpdateHostLifecycle.CanBootViaKioskOps(snap);
                     UpdateHostLifecycle.Start(snap,
                         msg => Append(job, "starting", true, "после ошибки: " + msg),
-                        ensureSchedulerBootstrap: false,
-                        startUiLast: !useKioskOps);
+                        includeUi: !useKioskOps);
                     if (useKioskOps)
                     {
                         BootUiAndFrontViaKioskOps(job, jobPath, snap);

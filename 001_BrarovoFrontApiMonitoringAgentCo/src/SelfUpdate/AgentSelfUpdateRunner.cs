@@ -1,7 +1,7 @@
 namespace Brarovo.Front.Api.MonitoringAgent.Core.SelfUpdate
 {
     /// <summary>
-    /// Применение новой версии агента из staging-папки (<c>--agent-apply &lt;job.json&gt;</c>).
+    /// Применение новой версии агента из staging-папки (<c>--agent &lt;job.json&gt;</c>).
     /// Один последовательный сеанс: стоп Front &rarr; бэкап &rarr; раскладка пакета &rarr; старт
     /// &rarr; ожидание маркера новой версии &rarr; итоговый JSON. Любая ошибка после бэкапа — откат
     /// на бэкап (и повторный старт Front); если и откат не удался — код 3, бэкап остаётся на диске.
@@ -180,7 +180,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core.SelfUpdate
         }
 
         /// <summary>
-        /// Основная последовательность <c>--agent-apply</c>: стоп &rarr; бэкап &rarr; раскладка пакета
+        /// Основная последовательность <c>--agent</c>: стоп &rarr; бэкап &rarr; раскладка пакета
         /// &rarr; старт &rarr; ожидание маркера новой версии &rarr; итоговый JSON. Любая ошибка после
         /// бэкапа уводит на <see cref="Rollback"/>; если Front уже остановили, а бэкапа нет — Front
         /// поднимают обратно. Итоговый JSON пишется на любом пути.
