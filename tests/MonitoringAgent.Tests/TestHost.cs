@@ -1,8 +1,15 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using Brarovo.Front.Api;
+using Brarovo.Front.Api.MonitoringAgent;
+using Brarovo.Front.Api.MonitoringAgent.Core;
 using Brarovo.Front.Host;
+using KioskStandIn;
+using Newtonsoft.Json.Linq;
 
 namespace MonitoringAgent.Tests
 {
@@ -10,7 +17,20 @@ namespace MonitoringAgent.Tests
     internal sealed class TestHost : IDisposable
     {
         public const string KioskPlugin = "Brarovo.Front.Api.BraratroKioskPlugin";
+        public const string AgentPlugin = "Brarovo.Front.Api.MonitoringAgent";
         public const int AgentModuleId = 21142018;
+
+        static TestHost()
+        {
+            // The agent reboots through `shutdown`: the stand-in in stubs/bin must come first on PATH.
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "stubs", "bin", "shutdown")))
+                dir = dir.Parent;
+            if (dir == null)
+                throw new InvalidOperationException("stubs/bin/shutdown not found");
+            Environment.SetEnvironmentVariable("PATH",
+                Path.Combine(dir.FullName, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        }
 
         public TestHost(HostConfig config = null, int terminal = 0)
         {
@@ -20,6 +40,9 @@ namespace MonitoringAgent.Tests
             PluginContext.Log = new ConsoleLog(Output);
             PluginContext.Operations = Operations;
             Plugin = PluginLoader.LoadAll(AppDomain.CurrentDomain.BaseDirectory, Operations).Single();
+            Agent = (MonitoringAgentHost)typeof(MonitoringAgentPlugin)
+                .GetField("_host", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(Plugin);
         }
 
         public StringWriter Output { get; }
@@ -28,9 +51,53 @@ namespace MonitoringAgent.Tests
 
         public IFrontPlugin Plugin { get; private set; }
 
+        public MonitoringAgentHost Agent { get; }
+
         public string Call(string operation, string json, string caller = KioskPlugin, int moduleId = 0)
         {
             return Operations.Invoke("KioskMonitoringAgent", operation, json, caller, moduleId);
+        }
+
+        public JObject CallAsAgent(string operation, object request)
+        {
+            // Dates stay as the agent wrote them.
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(
+                Call(operation, AgentJson.Serialize(request), AgentPlugin, AgentModuleId),
+                new Newtonsoft.Json.JsonSerializerSettings { DateParseHandling = Newtonsoft.Json.DateParseHandling.None });
+        }
+
+        /// <summary>Registers a kiosk as the kiosk plug-in would; returns its (upper-cased) monitoring id.</summary>
+        public string RegisterKiosk(string kioskId, KioskServer kiosk = null, string pluginPath = null, int? tcpPort = null)
+        {
+            var mid = Guid.NewGuid().ToString("N");
+            var reply = JObject.Parse(Call("RegisterKiosk", AgentJson.Serialize(new
+            {
+                monitoringId = mid,
+                kioskId,
+                name = "Kiosk " + kioskId,
+                pluginPath,
+                sspBaseUrl = "http://127.0.0.1:" + (kiosk?.SspPort ?? FreePort()),
+                tcpPort = tcpPort ?? kiosk?.TcpPort ?? FreePort()
+            })));
+            if (!reply.Value<bool>("success"))
+                throw new InvalidOperationException(reply.ToString());
+            return reply.Value<string>("monitoringId");
+        }
+
+        public static KioskServer StartKiosk()
+        {
+            var kiosk = new KioskServer(FreePort(), FreePort(), new StringWriter());
+            kiosk.Start();
+            return kiosk;
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public void Dispose()
