@@ -100,7 +100,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             JObject root;
             try
             {
-                root = JObject.Parse(raw);
+                root = AgentJson.Deserialize<JObject>(raw);
             }
             catch
             {

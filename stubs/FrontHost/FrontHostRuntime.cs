@@ -44,7 +44,9 @@ namespace Brarovo.Front.Host
         {
             return string.IsNullOrEmpty(path)
                 ? new HostConfig()
-                : JsonConvert.DeserializeObject<HostConfig>(File.ReadAllText(path));
+                : JsonConvert.DeserializeObject<HostConfig>(
+                    File.ReadAllText(path),
+                    new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
         }
     }
 

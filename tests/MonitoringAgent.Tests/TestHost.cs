@@ -14,7 +14,7 @@ using Newtonsoft.Json.Linq;
 namespace MonitoringAgent.Tests
 {
     /// <summary>One terminal of the host stand-in with the agent loaded from the test folder, as FrontHost does.</summary>
-    internal sealed class TestHost : IDisposable
+    public sealed class TestHost : IDisposable
     {
         public const string KioskPlugin = "Brarovo.Front.Api.BraratroKioskPlugin";
         public const string AgentPlugin = "Brarovo.Front.Api.MonitoringAgent";
@@ -28,8 +28,18 @@ namespace MonitoringAgent.Tests
                 dir = dir.Parent;
             if (dir == null)
                 throw new InvalidOperationException("stubs/bin/shutdown not found");
+            RepoRoot = dir.FullName;
             Environment.SetEnvironmentVariable("PATH",
-                Path.Combine(dir.FullName, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+                Path.Combine(RepoRoot, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        public static string RepoRoot { get; }
+
+        /// <summary>A project's build output for the configuration these tests were built in.</summary>
+        public static string BuildOutput(string project)
+        {
+            var configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')).Parent.Name;
+            return Path.Combine(RepoRoot, project, "bin", configuration, "net48");
         }
 
         public TestHost(HostConfig config = null, int terminal = 0)
@@ -51,7 +61,7 @@ namespace MonitoringAgent.Tests
 
         public IFrontPlugin Plugin { get; private set; }
 
-        public MonitoringAgentHost Agent { get; }
+        internal MonitoringAgentHost Agent { get; }
 
         public string Call(string operation, string json, string caller = KioskPlugin, int moduleId = 0)
         {
@@ -67,7 +77,7 @@ namespace MonitoringAgent.Tests
         }
 
         /// <summary>Registers a kiosk as the kiosk plug-in would; returns its (upper-cased) monitoring id.</summary>
-        public string RegisterKiosk(string kioskId, KioskServer kiosk = null, string pluginPath = null, int? tcpPort = null)
+        internal string RegisterKiosk(string kioskId, KioskServer kiosk = null, string pluginPath = null, int? tcpPort = null)
         {
             var mid = Guid.NewGuid().ToString("N");
             var reply = JObject.Parse(Call("RegisterKiosk", AgentJson.Serialize(new
@@ -84,7 +94,7 @@ namespace MonitoringAgent.Tests
             return reply.Value<string>("monitoringId");
         }
 
-        public static KioskServer StartKiosk()
+        internal static KioskServer StartKiosk()
         {
             var kiosk = new KioskServer(FreePort(), FreePort(), new StringWriter());
             kiosk.Start();
