@@ -204,14 +204,17 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 }
 
                 // One root gives flat entries, while several roots get a subfolder each. A
-                // repeated folder name gets the set size as a suffix: a second root named "Kiosk"
-                // after the first becomes "iikokioskplugin-logs/Kiosk_1".
+                // repeated folder name gets the first free number as a suffix: a second root named
+                // "Kiosk" becomes "iikokioskplugin-logs/Kiosk_1", a third "iikokioskplugin-logs/Kiosk_2".
                 var prefix = roots.Count == 1
                     ? "iikokioskplugin-logs"
                     : "iikokioskplugin-logs/" + folder;
                 if (!usedPrefixes.Add(prefix))
                 {
-                    prefix = prefix + "_" + usedPrefixes.Count;
+                    var n = 1;
+                    while (!usedPrefixes.Add(prefix + "_" + n))
+                        n++;
+                    prefix = prefix + "_" + n;
                 }
 
                 AddSource(prefix, logsDir, day, entries, seenPaths, sources, warnings);

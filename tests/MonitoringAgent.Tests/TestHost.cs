@@ -42,14 +42,31 @@ namespace MonitoringAgent.Tests
             return Path.Combine(RepoRoot, project, "bin", configuration, "net48");
         }
 
-        public TestHost(HostConfig config = null, int terminal = 0)
+        /// <param name="cloudBaseUrl">When set, the agent starts with the cloud on, polling every 5 s.</param>
+        public TestHost(HostConfig config = null, int terminal = 0, string cloudBaseUrl = null)
         {
             config = config ?? new HostConfig();
             Output = new StringWriter();
             Operations = new HostOperations(config, config.Terminals[terminal], Output);
             PluginContext.Log = new ConsoleLog(Output);
             PluginContext.Operations = Operations;
-            Plugin = PluginLoader.LoadAll(AppDomain.CurrentDomain.BaseDirectory, Operations).Single();
+
+            // The agent reads its options once, at start, from the .dll.config beside it.
+            var configPath = typeof(MonitoringAgentPlugin).Assembly.Location + ".config";
+            var original = File.ReadAllText(configPath);
+            if (cloudBaseUrl != null)
+                File.WriteAllText(configPath, original
+                    .Replace("key=\"CloudBaseUrl\" value=\"\"", "key=\"CloudBaseUrl\" value=\"" + cloudBaseUrl + "\"")
+                    .Replace("key=\"PollIntervalSeconds\" value=\"15\"", "key=\"PollIntervalSeconds\" value=\"5\""));
+            try
+            {
+                Plugin = PluginLoader.LoadAll(AppDomain.CurrentDomain.BaseDirectory, Operations).Single();
+            }
+            finally
+            {
+                File.WriteAllText(configPath, original);
+            }
+
             Agent = (MonitoringAgentHost)typeof(MonitoringAgentPlugin)
                 .GetField("_host", BindingFlags.NonPublic | BindingFlags.Instance)
                 .GetValue(Plugin);
@@ -99,6 +116,18 @@ namespace MonitoringAgent.Tests
             var kiosk = new KioskServer(FreePort(), FreePort(), new StringWriter());
             kiosk.Start();
             return kiosk;
+        }
+
+        /// <summary>Waits up to a minute for a condition that a background thread makes true.</summary>
+        public static void WaitUntil(Func<bool> condition, string what)
+        {
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until)
+                    throw new TimeoutException("Timed out waiting for " + what);
+                System.Threading.Thread.Sleep(200);
+            }
         }
 
         public static int FreePort()
