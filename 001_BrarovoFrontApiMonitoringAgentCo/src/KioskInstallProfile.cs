@@ -84,7 +84,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 return ComponentUi;
             if (string.Equals(topFolder, "SelfServicePlatform", StringComparison.OrdinalIgnoreCase))
                 return ComponentSsp;
-            if (string.Equals(topFolder, "IikoIntegrationService", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(topFolder, "BraratroIntegrationService", StringComparison.OrdinalIgnoreCase))
                 return ComponentIntegration;
             if (string.Equals(topFolder, "KioskScanner", StringComparison.OrdinalIgnoreCase))
                 return ComponentScanner;

@@ -13,12 +13,12 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         /// </summary>
         private static readonly string[] HostProcessNames =
         {
-            "iikoFront.Net",
+            "braratroFront.Net",
             "Brarovo.Front.Main",
             "Brarovo.Front",
             "Brarovo.Front.Api.Host",
             "Front.Host",
-            "iikoFront",
+            "braratroFront",
         };
 
         /// <summary>
@@ -72,8 +72,8 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             try
             {
                 // When the plugin runs inside one of the host processes, this returns true without
-                // enumerating processes.
-                var self = Process.GetCurrentProcess().ProcessName;
+                // enumerating processes. Mono can report the current process by its full path.
+                var self = System.IO.Path.GetFileName(Process.GetCurrentProcess().ProcessName);
                 foreach (var name in HostProcessNames)
                 {
                     if (string.Equals(self, name, StringComparison.OrdinalIgnoreCase))

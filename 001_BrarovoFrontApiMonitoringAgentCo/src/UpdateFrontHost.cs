@@ -240,7 +240,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         /// </summary>
         private static readonly string[] FrontProcessNames =
         {
-            "iikoFront.Net", "Brarovo.Front.Main", "Brarovo.Front", "Brarovo.Front.Api.Host", "Front.Host", "iikoFront",
+            "braratroFront.Net", "Brarovo.Front.Main", "Brarovo.Front", "Brarovo.Front.Api.Host", "Front.Host", "braratroFront",
         };
 
         /// <summary>
@@ -248,7 +248,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         /// </summary>
         private static readonly string[] FrontExeFileNames =
         {
-            "iikoFront.Net.exe",
+            "braratroFront.Net.exe",
             "Brarovo.Front.Main.exe",
             "Brarovo.Front.exe",
         };
@@ -517,7 +517,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         private static string ReadPluginSetting(string deployRoot, string name)
         {
             // A missing file, unreadable XML or an empty value all give null.
-            var cfg = Path.Combine(deployRoot, "Brarovo.Front.Api.IikoKioskPlugin.dll.config");
+            var cfg = Path.Combine(deployRoot, "Brarovo.Front.Api.BraratroKioskPlugin.dll.config");
             if (!File.Exists(cfg)) return null;
             try
             {

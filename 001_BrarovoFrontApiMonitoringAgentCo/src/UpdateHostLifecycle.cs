@@ -16,7 +16,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         private static readonly string[] PlatformServiceNames =
             { "IikoKioskPlatform", "IikoKioskDemoPlatform", "SelfServicePlatform" };
         private static readonly string[] FrontProcessNames =
-            { "iikoFront.Net", "Brarovo.Front.Main", "Brarovo.Front", "Brarovo.Front.Api.Host", "Front.Host" };
+            { "braratroFront.Net", "Brarovo.Front.Main", "Brarovo.Front", "Brarovo.Front.Api.Host", "Front.Host" };
 
         /// <summary>
         /// Process state captured before Stop and read by Start, WaitServicesReady and the deploy
@@ -363,13 +363,13 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         /// There are four tiers. First, an exact preferred file name in the list, in preference
         /// order. Second, a preferred exe lying beside any listed path. Third, the first path that
         /// is not Brarovo.Front.Api.Host.exe. Last, paths[0]. Example: with only
-        /// C:\F\Brarovo.Front.Api.Host.exe listed and C:\F\iikoFront.Net.exe on disk, the sibling is
+        /// C:\F\Brarovo.Front.Api.Host.exe listed and C:\F\braratroFront.Net.exe on disk, the sibling is
         /// returned.
         /// </summary>
         internal static string PickFrontExe(IList<string> paths)
         {
             if (paths == null || paths.Count == 0) return null;
-            string[] prefer = { "iikoFront.Net.exe", "Brarovo.Front.Main.exe", "Brarovo.Front.exe" };
+            string[] prefer = { "braratroFront.Net.exe", "Brarovo.Front.Main.exe", "Brarovo.Front.exe" };
             foreach (var pref in prefer)
             {
                 var hit = paths.FirstOrDefault(p => string.Equals(
@@ -380,7 +380,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             {
                 var dir = Path.GetDirectoryName(p);
                 if (string.IsNullOrEmpty(dir)) continue;
-                foreach (var name in new[] { "iikoFront.Net.exe", "Brarovo.Front.Main.exe", "Brarovo.Front.exe" })
+                foreach (var name in new[] { "braratroFront.Net.exe", "Brarovo.Front.Main.exe", "Brarovo.Front.exe" })
                 {
                     var cand = Path.Combine(dir, name);
                     if (File.Exists(cand)) return cand;
@@ -507,13 +507,13 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
 
             // Preferred Front exes lying beside a captured one are added even if they are not
             // running. Example: a running C:\F\Brarovo.Front.Api.Host.exe with
-            // C:\F\iikoFront.Net.exe on disk yields both paths.
+            // C:\F\braratroFront.Net.exe on disk yields both paths.
             var exeDirs = new List<string>();
             foreach (var p in snap.FrontExePaths)
             {
                 var d = Path.GetDirectoryName(p);
                 if (string.IsNullOrEmpty(d)) continue;
-                foreach (var name in new[] { "iikoFront.Net.exe", "Brarovo.Front.Main.exe", "Brarovo.Front.exe" })
+                foreach (var name in new[] { "braratroFront.Net.exe", "Brarovo.Front.Main.exe", "Brarovo.Front.exe" })
                 {
                     var candidate = Path.Combine(d, name);
                     if (File.Exists(candidate)) exeDirs.Add(candidate);

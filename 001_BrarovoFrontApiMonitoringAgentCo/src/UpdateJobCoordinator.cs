@@ -471,7 +471,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             if (string.IsNullOrWhiteSpace(backupDir))
                 backupDir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                    "iikoKiosk", "update-backup", job.CommandId.ToString());
+                    "braratroKiosk", "update-backup", job.CommandId.ToString());
             if (string.IsNullOrWhiteSpace(backupDir) || !Directory.Exists(backupDir))
             {
                 AppendStep(job, "rolled_back", false, "Откат невозможен: backup не найден (" + reason + ")");
@@ -773,11 +773,11 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             {
                 chosenUrl = job.Request.PackageUrl;
                 chosenFileName = string.IsNullOrWhiteSpace(job.Request.PackageFileName)
-                    ? "IikoKiosk_Update_package.zip"
+                    ? "BraratroKiosk_Update_package.zip"
                     : Path.GetFileName(job.Request.PackageFileName);
             }
             if (string.IsNullOrWhiteSpace(chosenFileName))
-                chosenFileName = "IikoKiosk_Update_package.zip";
+                chosenFileName = "BraratroKiosk_Update_package.zip";
             if (!chosenFileName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
                 chosenFileName += ".zip";
             var path = Path.Combine(Path.GetTempPath(), "AgentUpdateZip_" + job.CommandId + "_" + chosenFileName);

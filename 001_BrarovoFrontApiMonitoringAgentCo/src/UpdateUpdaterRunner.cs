@@ -119,8 +119,8 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             {
                 Console.Error.WriteLine("Updater failed: " + ex.Message);
                 // Runs before the status is written, because the message and step below depend on
-                // RolledBack.
-                TryEmergencyRestore(job, jobPath, lifecycle, backupRoot, roots, isRestore);
+                // RolledBack. A failure inside the apply leaves its backup only in job.BackupDir.
+                TryEmergencyRestore(job, jobPath, lifecycle, backupRoot ?? job.BackupDir, roots, isRestore);
                 job.Status = "failed";
                 job.Error = ex.Message;
                 job.Message = job.Result.RolledBack

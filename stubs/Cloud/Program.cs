@@ -7,7 +7,8 @@
 //   leader <agent>|none                     — set the leader of that agent's cluster (next epoch)
 //   revoke <agent>                          — drop the agent's api key (its next call gets 401)
 //   cancel <id>                             — finish a command in the cloud (progress answers already_finished)
-//   show <id> | quit
+//   show <id>                               — a command's state and its result (or last progress)
+//   quit
 // <agent> is a unique id or the agent's number in the order of registration (agents lists them).
 using System;
 using System.IO;
@@ -102,7 +103,7 @@ namespace CloudStandIn
                 case "show":
                     var c = cloud.Commands[long.Parse(words[1])];
                     cloud.Print("#" + c.Id + " " + c.Type + " delivered=" + c.Delivered + " finished=" + c.Finished + " success=" + c.Success
-                                + " progress=" + c.Progress.Count + "\n" + c.ResultJson);
+                                + " progress=" + c.Progress.Count + "\n" + (c.ResultJson ?? c.Progress.LastOrDefault()));
                     break;
                 default:
                     cloud.Print("unknown command: " + words[0]);

@@ -30,9 +30,16 @@ namespace Brarovo.Front.Host
         public string CrmId { get; set; }
     }
 
-    /// <summary>front-host.json: the organization and every terminal of it.</summary>
+    /// <summary>
+    /// front-host.json: the organization and every terminal of it; optionally the plug-in folder and
+    /// which terminal this process is, for a start without arguments.
+    /// </summary>
     public sealed class HostConfig
     {
+        public string Plugins { get; set; }
+
+        public string Terminal { get; set; }
+
         public OrganizationInfo Organization { get; set; } = new OrganizationInfo { Name = "Ресторан", CrmId = "100200" };
 
         public List<TerminalInfo> Terminals { get; set; } = new List<TerminalInfo>

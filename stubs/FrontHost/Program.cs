@@ -2,6 +2,7 @@
 //   call <Operation> <json> [<callerPluginName> <callerModuleId>]  — run an operation as another plug-in
 //   button                                                          — press the plug-in's menu button
 //   quit                                                            — dispose the plug-ins and exit
+// Without a console it runs until it is stopped.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,15 +18,18 @@ namespace Brarovo.Front.Host
 
         private static int Main(string[] args)
         {
-            var pluginDir = Arg(args, "--plugins");
+            // Started without arguments (as the Updater restarts the front) it reads front-host.json
+            // from its working folder.
+            var configPath = Arg(args, "--config") ?? (File.Exists("front-host.json") ? "front-host.json" : null);
+            var config = HostConfig.Load(configPath);
+            var pluginDir = Arg(args, "--plugins") ?? config.Plugins;
             if (pluginDir == null)
             {
                 Console.Error.WriteLine("usage: Brarovo.Front.Main --plugins <folder> [--config front-host.json] [--terminal <name|id>]");
                 return 2;
             }
 
-            var config = HostConfig.Load(Arg(args, "--config"));
-            var which = Arg(args, "--terminal");
+            var which = Arg(args, "--terminal") ?? config.Terminal;
             var self = which == null
                 ? config.Terminals.First()
                 : config.Terminals.First(t => string.Equals(t.Name, which, StringComparison.OrdinalIgnoreCase)
@@ -42,7 +46,7 @@ namespace Brarovo.Front.Host
             output.WriteLine("FrontHost: plug-ins " + plugins.Count + ", operations " + operations.OperationCount);
 
             string line;
-            while ((line = Console.ReadLine()) != null)
+            while ((line = Console.ReadLine() ?? WaitWithoutConsole()) != null)
             {
                 line = line.Trim();
                 if (line.Length == 0)
@@ -69,6 +73,13 @@ namespace Brarovo.Front.Host
             output.WriteLine("FrontHost: plug-ins disposed, operations " + operations.OperationCount);
             operations.Dispose();
             return 0;
+        }
+
+        /// <summary>Without a console (stdin closed) the host keeps running until it is stopped.</summary>
+        private static string WaitWithoutConsole()
+        {
+            System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+            return null;
         }
 
         /// <summary>"&lt;Operation&gt; &lt;json&gt; [&lt;caller&gt; &lt;moduleId&gt;]"; the json may hold spaces.</summary>
