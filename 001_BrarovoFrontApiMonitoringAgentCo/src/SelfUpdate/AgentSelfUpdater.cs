@@ -377,9 +377,9 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core.SelfUpdate
         /// <summary>Распаковка с защитой от zip-slip и от архивных бомб.</summary>
         internal static void Extract(string zipPath, string targetDir)
         {
-            // The trailing backslash keeps a sibling such as "extracted2" from passing the
+            // The trailing separator keeps a sibling such as "extracted2" from passing the
             // "extracted" prefix check below.
-            string baseDir = Path.GetFullPath(targetDir).TrimEnd('\\') + '\\';
+            string baseDir = Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(baseDir);
 
             using (var archive = ZipFile.OpenRead(zipPath))
