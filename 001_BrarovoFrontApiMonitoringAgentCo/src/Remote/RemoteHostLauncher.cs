@@ -22,7 +22,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core.Remote
             return File.Exists(sub) ? sub : sameDir;
         }
 
-        public virtual Process Start(string arguments)
+        public Process Start(string arguments)
         {
             var exe = FindExePath();
             if (!File.Exists(exe))
