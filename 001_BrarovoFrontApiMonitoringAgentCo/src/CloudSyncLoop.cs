@@ -30,7 +30,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         private Thread _thread;
         private CloudAgentClient _client;
         private bool _registered;
-        private bool _syncSoon = true;
+        private volatile bool _syncSoon = true;
         private int _syncedRevision = -1;
         private DateTime _nextSyncUtc = DateTime.MinValue;
 
@@ -50,8 +50,8 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             _registry = registry ?? throw new ArgumentNullException(nameof(registry));
             _leadership = leadership ?? throw new ArgumentNullException(nameof(leadership));
             _updates = updates ?? throw new ArgumentNullException(nameof(updates));
-            _remote = remote;
-            _selfUpdate = selfUpdate;
+            _remote = remote ?? throw new ArgumentNullException(nameof(remote));
+            _selfUpdate = selfUpdate ?? throw new ArgumentNullException(nameof(selfUpdate));
         }
 
         public void Start()
@@ -81,7 +81,6 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             var token = _cts.Token;
             while (!token.IsCancellationRequested)
             {
-                var wait = TimeSpan.FromSeconds(_opts.PollIntervalSeconds);
                 try
                 {
                     Tick();
@@ -92,7 +91,6 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     _registered = false;
                     _settings.Set("apiKey", string.Empty);
                     Warn("cloud 401 — повторная регистрация: " + ex.Message);
-                    wait = TimeSpan.Zero;
                 }
                 catch (Exception ex)
                 {
@@ -101,9 +99,9 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     Warn("cloud: " + ex.Message);
                 }
 
-                if (_syncSoon && wait > SoonDelay)
-                    wait = SoonDelay;
-                if (wait > TimeSpan.Zero && WaitHandle.WaitAny(new[] { _wake, token.WaitHandle }, wait) == 0 && _syncSoon)
+                // A sync request wakes the loop early; the short pause lets a burst of
+                // registrations go out as one sync.
+                if (WaitHandle.WaitAny(new[] { _wake, token.WaitHandle }, TimeSpan.FromSeconds(_opts.PollIntervalSeconds)) == 0)
                     token.WaitHandle.WaitOne(SoonDelay);
             }
         }
@@ -122,12 +120,12 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             var poll = _client.Poll(uniqueId, apiKey);
             if (poll.Leadership != null)
                 _leadership.Apply(poll.Leadership);
-            _selfUpdate?.MarkAlive();
+            _selfUpdate.MarkAlive();
             if (poll.Command != null)
                 Dispatch(poll.Command, uniqueId, apiKey);
 
             _updates.Pump(_client);
-            _selfUpdate?.Pump((id, ok, json) => _client.Complete(uniqueId, apiKey, id, ok, json));
+            _selfUpdate.Pump((id, ok, json) => _client.Complete(uniqueId, apiKey, id, ok, json));
         }
 
         private void Register()
@@ -168,7 +166,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             switch ((command.Type ?? string.Empty).Trim().ToLowerInvariant())
             {
                 case AgentCloudOps.Update:
-                    if (_selfUpdate != null && _selfUpdate.IsBusy)
+                    if (_selfUpdate.IsBusy)
                     {
                         Fail(command, uniqueId, apiKey, "Идёт обновление агента", "agent_update_busy");
                         return;
@@ -217,12 +215,6 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     Run(command, uniqueId, apiKey, SystemInfoCommand.BuildResult);
                     return;
                 case AgentCloudOps.RemoteSession:
-                    if (_remote == null)
-                    {
-                        Fail(command, uniqueId, apiKey, "remote_session недоступен", "remote_disabled");
-                        return;
-                    }
-
                     string remoteResult;
                     var started = _remote.TryStart(command.Id, command.RequestJson, out remoteResult);
                     _client.Complete(uniqueId, apiKey, command.Id, started, remoteResult);

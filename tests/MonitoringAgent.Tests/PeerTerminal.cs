@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using Brarovo.Front.Api.MonitoringAgent.Core;
 using Brarovo.Front.Host;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -62,6 +63,13 @@ namespace MonitoringAgent.Tests
         }
 
         public HostConfig Config { get; }
+
+        /// <summary>«Касса 2»'s own leadership store, as its panel would change it.</summary>
+        internal ClusterLeadershipStore PeerLeadership()
+        {
+            var db = Path.Combine(_dir, "plugin", "data", AgentDatabase.FileName);
+            return new ClusterLeadershipStore(new AgentSettingsStore(AgentDatabase.BuildConnectionString(db)));
+        }
 
         /// <summary>«Касса 1».</summary>
         public TestHost Host { get; }

@@ -117,6 +117,31 @@ namespace MonitoringAgent.Tests
             Assert.StartsWith("Не найден терминал «Касса 3»", Assert.Throws<InvalidOperationException>(() => Leader.GetDeviceStatusForKiosk(gone)).Message);
         }
 
+        [Fact]
+        public void FollowerFindsTheLeaderAmongTheTerminalsAndFollowsItsClear()
+        {
+            Leader.ClearMainAgent();
+            var peer = _peer.PeerLeadership();
+            var epoch = Leader.GetLeadershipSnapshot().Epoch + 10;
+            var second = _peer.Call("ListKiosks", new { }).Value<string>("uniqueId");
+            peer.Apply(new LeadershipSnapshot
+            {
+                ClusterId = Leader.GetLeadershipSnapshot().ClusterId, LeaderUniqueId = second,
+                LeaderTerminalId = _peer.SecondId.ToString("D"), Epoch = epoch, Source = "local", Role = "leader"
+            });
+
+            var found = PeerKioskCollector.TryReconcileFollowerState(Leader.UniqueId, "11111111-1111-1111-1111-111111111111", Leader.GetLeadershipSnapshot());
+            Assert.Equal("follower", found.Role);
+            Assert.Equal(second, found.LeaderUniqueId);
+            Assert.True(Leader.TryApplyLeadership(found));
+            Assert.False(Leader.IsLeader());
+
+            peer.Apply(new LeadershipSnapshot { ClusterId = found.ClusterId, Epoch = epoch + 1, Source = "local", Role = "none" });
+            var cleared = PeerKioskCollector.TryReconcileFollowerState(Leader.UniqueId, "11111111-1111-1111-1111-111111111111", Leader.GetLeadershipSnapshot());
+            Assert.Equal("none", cleared.Role);
+            Assert.Null(cleared.LeaderUniqueId);
+        }
+
         private string RegisterOnPeer(string kioskId, KioskStandIn.KioskServer kiosk)
         {
             var reply = _peer.Call("RegisterKiosk", new

@@ -59,18 +59,18 @@ namespace MonitoringAgent.Tests
                 var process = Process.GetProcessById(JObject.Parse(result).Value<int>("pid"));
                 Assert.True(manager.TryStart(1, first.ToString(), out result));
                 Assert.Equal("running", JObject.Parse(result).Value<string>("step"));
-                Assert.Equal(1, manager.ActiveCount);
 
-                // The standby time (here under two seconds) ends the session.
+                // The standby time (here under two seconds) ends the session; it can be started anew.
                 Assert.True(process.WaitForExit(20000));
-                TestHost.WaitUntil(() => manager.ActiveCount == 0, "standby end");
+                Assert.True(manager.TryStart(1, first.ToString(), out result));
+                Assert.Equal("started", JObject.Parse(result).Value<string>("step"));
+                manager.Dispose();
 
                 manager = Manager(true, cloud.BaseUrl);
                 Assert.True(manager.TryStart(2, second.ToString(), out result));
                 process = Process.GetProcessById(JObject.Parse(result).Value<int>("pid"));
                 manager.Dispose();
                 Assert.True(process.WaitForExit(20000));
-                Assert.Equal(0, manager.ActiveCount);
             }
         }
 

@@ -43,11 +43,6 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core.Remote
             _standby = TimeSpan.FromHours(Math.Max(0, standbyHours));
         }
 
-        public int ActiveCount
-        {
-            get { lock (_gate) return _sessions.Count; }
-        }
-
         /// <summary>
         /// requestJson: sessionId, relayUrl, token, quality, maxWidth, fps. false — отказ или ошибка
         /// запуска; resultJson уходит в Complete команды.

@@ -2061,14 +2061,14 @@ namespace Brarovo.Front.Api.MonitoringAgent.Ui
         }
 
         /// <summary>
-        /// Russian plural forms. Exactly 1 uses the singular. A last digit of 2–4, outside 12–14,
-        /// takes "киоска" (3 → "3 киоска", 22 → "22 киоска", 13 → "13 киосков"). Everything else
-        /// takes "киосков".
+        /// Russian plural forms. A last digit of 1, outside 11, uses the singular (1, 21 → "21 киоск").
+        /// A last digit of 2–4, outside 12–14, takes "киоска" (3 → "3 киоска", 22 → "22 киоска", 13 →
+        /// "13 киосков"). Everything else takes "киосков".
         /// </summary>
         private static string FormatKioskCount(int n)
         {
-            if (n == 1)
-                return "1 киоск на точке";
+            if (n % 10 == 1 && n % 100 != 11)
+                return n + " киоск на точке";
 
             var mod10 = n % 10;
             var mod100 = n % 100;
