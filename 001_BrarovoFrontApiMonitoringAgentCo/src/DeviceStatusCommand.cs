@@ -6,7 +6,7 @@ using Brarovo.Front.Api.MonitoringAgent.Contracts;
 namespace Brarovo.Front.Api.MonitoringAgent.Core
 {
     /// <summary>
-    /// Диагностика кассы и её киосков: сервисы (ssp, iiko, scanner — TCP до адресов киоска; ui —
+    /// Диагностика кассы и её киосков: сервисы (SSP, интеграция, сканер — TCP до адресов киоска; ui —
     /// ping UI; host — процесс Front; agent) и по каждому киоску TCP плагина и UI. Без probe
     /// сетевые проверки не выполняются и их поля остаются null.
     /// </summary>

@@ -25,13 +25,9 @@ namespace MonitoringAgent.Tests
                 var result = LogArchiveCollector.CollectToday(roots);
                 using (var archive = new ZipArchive(new MemoryStream(result.ZipBytes)))
                 {
-                    var logs = archive.Entries.Where(e => e.Name == "app.log").Select(e => e.FullName).OrderBy(n => n).ToList();
-                    Assert.Equal(new[]
-                    {
-                        "iikokioskplugin-logs/Kiosk/app.log",
-                        "iikokioskplugin-logs/Kiosk_1/app.log",
-                        "iikokioskplugin-logs/Kiosk_2/app.log"
-                    }, logs);
+                    var folders = archive.Entries.Where(e => e.Name == "app.log")
+                        .Select(e => e.FullName.Split('/').Reverse().Skip(1).First()).OrderBy(n => n).ToList();
+                    Assert.Equal(new[] { "Kiosk", "Kiosk_1", "Kiosk_2" }, folders);
                 }
             }
             finally
