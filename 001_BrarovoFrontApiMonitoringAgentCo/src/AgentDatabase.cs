@@ -276,6 +276,9 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 }
                 catch
                 {
+                    // A partial copy is removed, so the next start copies again.
+                    foreach (string suffix in new[] { "", "-wal", "-shm" })
+                        try { File.Delete(DefaultDbPath + suffix); } catch { }
                 }
             }
         }

@@ -20,7 +20,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         /// fires at most once per server instance, even when requests arrive together.
         /// </summary>
         private int _downloadStartedFlag;
-        private readonly HttpListener _listener = new HttpListener();
+        private HttpListener _listener = new HttpListener();
         /// <summary>
         /// Set after every complete body write and never reset, so after one successful download
         /// WaitUntilDownloaded returns true at once.
@@ -85,16 +85,16 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         }
 
         /// <summary>
-        /// Turns any bind failure into null after resetting the listener, so Start can retry
-        /// another port with the same HttpListener.
+        /// Turns any bind failure into null after replacing the listener, so Start can retry
+        /// another port: a failed Start leaves an HttpListener closed for good.
         /// </summary>
         private string TryBind(int port, string lan)
         {
             try { return Bind(port, lan); }
             catch
             {
-                try { _listener.Stop(); } catch { }
-                _listener.Prefixes.Clear();
+                try { _listener.Close(); } catch { }
+                _listener = new HttpListener();
                 return null;
             }
         }
@@ -118,8 +118,8 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 }
                 catch
                 {
-                    try { _listener.Stop(); } catch { }
-                    _listener.Prefixes.Clear();
+                    try { _listener.Close(); } catch { }
+                    _listener = new HttpListener();
                 }
             }
             try
@@ -134,8 +134,8 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             }
             catch
             {
-                try { _listener.Stop(); } catch { }
-                _listener.Prefixes.Clear();
+                try { _listener.Close(); } catch { }
+                _listener = new HttpListener();
             }
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             _listener.Start();
@@ -401,6 +401,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             _running = false;
             try { _listener.Stop(); } catch { }
             try { _listener.Close(); } catch { }
+            try { _downloaded.Dispose(); } catch { }
         }
     }
 }

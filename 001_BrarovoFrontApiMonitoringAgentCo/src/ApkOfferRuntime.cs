@@ -96,9 +96,10 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             lock (Gate)
             {
                 // The old server is stopped before the package check, so a no_apk result leaves
-                // nothing serving.
+                // nothing serving and no URL to offer.
                 try { _server?.Dispose(); } catch { }
                 _server = null;
+                _meta = null;
 
                 // Only a dropped package counts here. Saved metadata alone is not enough.
                 var dropped = ApkOfferStore.TrySyncFromDroppedApk();
@@ -215,12 +216,13 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
 
         /// <summary>
         /// Caller must hold Gate. The old server is disposed first so the preferred port is free.
-        /// If Start throws, _server stays null and _meta keeps its previous value.
+        /// If Start throws, _server and _meta stay null.
         /// </summary>
         private static void RestartLocked(ApkOfferMeta seed, bool keepToken)
         {
             try { _server?.Dispose(); } catch { }
             _server = null;
+            _meta = null;
 
             var token = keepToken && !string.IsNullOrWhiteSpace(seed.Token) ? seed.Token.Trim() : Guid.NewGuid().ToString("N");
             var server = new ApkLocalServer(ApkOfferStore.ApkPath, seed.Sha256, token, seed.Port > 0 ? (int?)seed.Port : null);

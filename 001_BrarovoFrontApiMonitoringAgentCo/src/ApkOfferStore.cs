@@ -67,6 +67,9 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 if (File.Exists(dest))
                     File.Delete(dest);
                 File.Move(temp, dest);
+                // File.Copy keeps the source's write time; stamping "now" keeps an older dropped
+                // APK in the folder from being taken as newer on the next sync.
+                try { File.SetLastWriteTimeUtc(dest, DateTime.UtcNow); } catch { }
             }
 
             var fi = new FileInfo(dest);

@@ -118,7 +118,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     // which already holds the status and a truncated body.
                     if (!string.IsNullOrWhiteSpace(ex.ResponseBody))
                     {
-                        var conflict = JObject.Parse(ex.ResponseBody);
+                        var conflict = AgentJson.Deserialize<JObject>(ex.ResponseBody);
                         server = ParseLeadership(conflict["leadership"] as JObject);
                         message = conflict.Value<string>("message") ?? message;
                     }
@@ -340,10 +340,10 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                         $"Cloud {(int)response.StatusCode} {relativePath}: {Truncate(responseJson, 300)}",
                         responseJson);
                 // An empty body becomes an empty object, so lookups give null and callers'
-                // fallbacks apply. A non-object body makes Parse throw.
+                // fallbacks apply. A non-object body throws. Dates stay text, as the server wrote them.
                 if (string.IsNullOrWhiteSpace(responseJson))
                     return new JObject();
-                return JObject.Parse(responseJson);
+                return AgentJson.Deserialize<JObject>(responseJson);
             }
         }
 

@@ -106,13 +106,14 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
 
                         try
                         {
-                            var entry = zip.CreateEntry(pair.ZipPath, CompressionLevel.Optimal);
-                            using (var dst = entry.Open())
+                            // The log is opened before its entry is made, so a locked file leaves no
+                            // empty entry under its name.
                             using (var src = new FileStream(
                                        pair.FullPath,
                                        FileMode.Open,
                                        FileAccess.Read,
                                        FileShare.ReadWrite | FileShare.Delete))
+                            using (var dst = zip.CreateEntry(pair.ZipPath, CompressionLevel.Optimal).Open())
                             {
                                 src.CopyTo(dst);
                             }

@@ -742,9 +742,11 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     {
                         var imagePath = ProcessImagePath.TryGet(p);
                         if (string.IsNullOrEmpty(imagePath)) continue;
+                        // The separator keeps a sibling deploy such as "Kiosk-demo" from counting as
+                        // under "Kiosk".
                         foreach (var root in roots)
                         {
-                            if (imagePath.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                            if (imagePath.StartsWith(root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                                 return true;
                         }
                     }
@@ -767,8 +769,9 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     using (p)
                     {
                         var path = ProcessImagePath.TryGet(p);
-                        // A process whose image path cannot be read is never killed here.
-                        if (path == null || !path.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                        // A process whose image path cannot be read, or that lies in a sibling folder
+                        // such as "KioskOps-old", is never killed here.
+                        if (path == null || !path.StartsWith(root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                             continue;
                         log?.Invoke("kill " + processName + " PID " + p.Id + " (" + path + ")");
                         p.Kill();

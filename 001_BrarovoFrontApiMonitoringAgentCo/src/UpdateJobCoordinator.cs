@@ -280,6 +280,9 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     throw new InvalidOperationException(zipErr);
 
                 WaitForShiftCloseIfNeeded(job, client);
+                // A job superseded or cancelled in the cloud while it prepared never reaches the Updater.
+                if (job.Finished)
+                    throw new InvalidOperationException("Обновление отменено до запуска Updater");
 
                 var jobFile = BuildJobFile(job, roots);
                 var jobPath = UpdateJobFile.PathFor(job.CommandId);

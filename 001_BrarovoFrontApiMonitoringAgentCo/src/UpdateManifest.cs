@@ -72,7 +72,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             if (checkedOk == 0)
                 throw new InvalidDataException("update-manifest.txt пуст или без файлов");
             if (bad > 0)
-                throw new InvalidDataException("Целостность update-manifest.txt не пройдена (" + bad + " ошибок)");
+                throw new InvalidDataException("Целостность update-manifest.txt не пройдена (" + bad + " ошибок): " + string.Join("; ", errors));
 
             return new VerifyResult { Checked = checkedOk, Errors = errors };
         }

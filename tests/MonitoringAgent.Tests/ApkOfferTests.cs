@@ -38,6 +38,21 @@ namespace MonitoringAgent.Tests
                     Assert.Equal(ApkOfferStore.ComputeSha256Hex(apk), offer.Value<string>("sha256"), StringComparer.OrdinalIgnoreCase);
                     using (var web = new WebClient())
                         Assert.Equal(bytes, web.DownloadString(offer.Value<string>("url")));
+
+                    // A published APK stays the offer though its file is older than the dropped one.
+                    File.SetLastWriteTimeUtc(apk, DateTime.UtcNow.AddMinutes(-1));
+                    var published = Path.GetTempFileName();
+                    File.WriteAllText(published, new string('b', 100));
+                    File.SetLastWriteTimeUtc(published, DateTime.UtcNow.AddDays(-1));
+                    var sha = ApkOfferStore.ComputeSha256Hex(published);
+                    ApkOfferRuntime.Publish(published, sha, "2.1");
+                    File.Delete(published);
+                    Assert.Equal(sha, JObject.Parse(host.Call("EnsureApkOffer", "{}")).Value<string>("sha256"));
+
+                    // With the package gone its URL is no longer offered.
+                    ClearStore();
+                    Assert.Equal("no_apk", JObject.Parse(host.Call("EnsureApkOffer", "{}")).Value<string>("message"));
+                    Assert.Null(ApkOfferRuntime.PublicUrl);
                 }
                 finally
                 {

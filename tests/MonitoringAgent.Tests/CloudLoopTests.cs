@@ -102,6 +102,8 @@ namespace MonitoringAgent.Tests
                 Assert.True(claim.Value<bool>("success"), claim.ToString());
                 Assert.Equal("cloud", claim.Value<string>("source"));
                 Assert.Equal(agent.UniqueId, _cloud.Clusters[agent.ClusterId].LeaderUniqueId);
+                // The cloud's time of the change is kept to the tick, not reread as local time.
+                Assert.Equal(_cloud.Clusters[agent.ClusterId].UpdatedAt, host.Agent.GetLeadershipSnapshot().UpdatedAt);
 
                 // Right after a poll the agent has not seen the cloud's newer epoch yet.
                 var polled = agent.LastPollUtc;

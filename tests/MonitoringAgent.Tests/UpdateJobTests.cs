@@ -62,6 +62,58 @@ namespace MonitoringAgent.Tests
         private const string UpdaterExeName = "MonitoringAgent.Updater.exe";
 
         [Fact]
+        public void AnUpdateSupersededWhileItDownloadsNeverReachesTheUpdater()
+        {
+            var files = Path.Combine(Path.GetTempPath(), "cloud-files-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(files);
+            var package = KioskRoot.Package(new Dictionary<string, string> { { "a.txt", "a" } });
+            File.WriteAllBytes(Path.Combine(files, "pkg.zip"), package);
+            var release = new System.Threading.ManualResetEventSlim();
+            using (var cloud = new CloudServer(TestHost.FreePort(), files, new StringWriter()))
+            using (var root = new KioskRoot())
+            using (var slow = new HttpListener())
+            {
+                // The first package comes only when the test releases it.
+                slow.Prefixes.Add("http://127.0.0.1:" + TestHost.FreePort() + "/");
+                slow.Start();
+                System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    try
+                    {
+                        var context = slow.GetContext();
+                        release.Wait();
+                        context.Response.OutputStream.Write(package, 0, package.Length);
+                        context.Response.Close();
+                    }
+                    catch
+                    {
+                    }
+                });
+                cloud.Start();
+                using (var host = new TestHost(cloudBaseUrl: cloud.BaseUrl))
+                {
+                    foreach (var stale in host.Agent.ListLocalKiosks())
+                        host.Agent.TryRemoveLocalKiosk(stale.MonitoringId);
+                    var mid = host.RegisterKiosk("K-a", pluginPath: root.Root);
+                    TestHost.WaitUntil(() => cloud.FindAgent(host.Agent.UniqueId) != null, "registration");
+
+                    var first = cloud.Queue(host.Agent.UniqueId, "update", "{\"version\":\"2.0\",\"packageUrl\":\"" + slow.Prefixes.Single() + "p.zip\"}");
+                    TestHost.WaitUntil(() => { lock (cloud.Sync) return first.Progress.Any(p => p.Contains("\"step\":\"downloading\"")); }, "downloading");
+                    var second = cloud.Queue(host.Agent.UniqueId, "update", "{\"version\":\"2.1\",\"packageUrl\":\"" + cloud.BaseUrl + "/files/pkg.zip\"}");
+                    TestHost.WaitUntil(() => { lock (cloud.Sync) return second.Finished; }, "the second job's end");
+                    release.Set();
+                    TestHost.WaitUntil(() => { lock (cloud.Sync) return first.Finished; }, "the first job's end");
+                    Assert.Contains(UpdaterExeName, JObject.Parse(second.ResultJson).Value<string>("error"));
+                    Assert.DoesNotContain(first.Progress, p => p.Contains("\"step\":\"updater_running\""));
+                    Assert.False(first.Success);
+                    host.Agent.TryRemoveLocalKiosk(mid);
+                }
+            }
+
+            Directory.Delete(files, true);
+        }
+
+        [Fact]
         public void PackageChoicePrefersTheFrontApiThenWinX86FdThenTheFirstWithUrl()
         {
             var packages = new List<UpdatePackageCandidate>

@@ -83,6 +83,34 @@ namespace MonitoringAgent.Tests
             Assert.True(File.Exists(_started));
         }
 
+        private static System.Diagnostics.Process KioskOps(string folder)
+        {
+            Directory.CreateDirectory(folder);
+            File.Copy("/bin/sleep", Path.Combine(folder, "KioskOps"));
+            return System.Diagnostics.Process.Start(Path.Combine(folder, "KioskOps"), "60");
+        }
+
+        [Fact]
+        public void KioskOpsInASiblingFolderIsNeitherCountedNorStopped()
+        {
+            var demo = KioskOps(Path.Combine(_kiosk.Front, "Plugins", "Kiosk-demo", "KioskOps"));
+            System.Diagnostics.Process old = null;
+            try
+            {
+                var snap = UpdateHostLifecycle.Capture(new[] { _kiosk.Root });
+                Assert.False(snap.KioskOpsWasRunning);
+
+                old = KioskOps(Path.Combine(_kiosk.Root, "KioskOps-old"));
+                UpdateHostLifecycle.Stop(snap, null);
+                Assert.False(old.HasExited);
+            }
+            finally
+            {
+                demo.Kill();
+                old?.Kill();
+            }
+        }
+
         [Fact]
         public void ApplyThatFailsTheManifestRestoresTheBackup()
         {

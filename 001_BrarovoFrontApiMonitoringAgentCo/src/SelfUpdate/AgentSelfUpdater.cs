@@ -190,7 +190,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core.SelfUpdate
             // example, "extracted\pkg" is chosen over "extracted\pkg\old".
             string payload = Directory.GetFiles(extractedDir, "Brarovo.Front.Api.MonitoringAgent.dll", SearchOption.AllDirectories)
                 .Select(Path.GetDirectoryName)
-                .OrderBy(d => d.Length)
+                .OrderBy(d => d.Count(c => c == Path.DirectorySeparatorChar))
                 .FirstOrDefault();
             if (payload == null)
                 throw new InvalidOperationException("в пакете нет Brarovo.Front.Api.MonitoringAgent.dll");

@@ -213,7 +213,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core.SelfUpdate
             }
             catch
             {
-                return package.ToString();
+                return packageXml;
             }
 
             var root = package.Root;

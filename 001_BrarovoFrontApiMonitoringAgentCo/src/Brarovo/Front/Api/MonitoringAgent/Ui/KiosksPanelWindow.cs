@@ -277,9 +277,11 @@ namespace Brarovo.Front.Api.MonitoringAgent.Ui
                 {
                     if (FindAncestor<ButtonBase>(source) != null)
                         return;
-                    // Kiosk cards are the only Borders tagged with an int index. Clicks on them or
-                    // on any button must not start a window drag.
-                    if (FindAncestor<Border>(source) is { Tag: int })
+                    // Kiosk cards are the only Borders tagged with an int index. Clicks on them, on
+                    // the QR frame (it opens the zoom on release) or on any button must not start a
+                    // window drag.
+                    var border = FindAncestor<Border>(source);
+                    if (border is { Tag: int } || ReferenceEquals(border, _detailQrFrame))
                         return;
                 }
 
@@ -809,7 +811,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Ui
                 return url.Trim().TrimEnd('/');
 
             var builder = new UriBuilder(uri) { Host = lanIpv4!.Trim() };
-            return builder.Uri.GetLeftPart(UriPartial.Authority).TrimEnd('/');
+            return builder.Uri.GetLeftPart(UriPartial.Path).TrimEnd('/');
         }
 
         private void ShowQrZoom()

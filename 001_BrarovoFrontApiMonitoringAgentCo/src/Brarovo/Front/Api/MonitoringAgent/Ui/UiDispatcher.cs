@@ -32,8 +32,9 @@ namespace Brarovo.Front.Api.MonitoringAgent.Ui
                         onStartup = delegate(object s, StartupEventArgs e)
                         {
                             // Fires once Run is pumping, so work can be queued. The handler
-                            // removes itself after the first call.
-                            started.Set();
+                            // removes itself after the first call. After a timed-out wait the
+                            // event is already disposed.
+                            try { started.Set(); } catch (ObjectDisposedException) { }
                             app.Startup -= onStartup;
                         };
                         app.Startup += onStartup;
