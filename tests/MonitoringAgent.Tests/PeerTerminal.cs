@@ -30,7 +30,7 @@ namespace MonitoringAgent.Tests
 
             var plugins = Path.Combine(_dir, "plugin");
             Directory.CreateDirectory(plugins);
-            foreach (var file in Directory.GetFiles(TestHost.BuildOutput("001_BrarovoFrontApiMonitoringAgentCo")))
+            foreach (var file in Directory.GetFiles(TestHost.BuildOutput("Brarovo.Front.Api.MonitoringAgent")))
                 File.Copy(file, Path.Combine(plugins, Path.GetFileName(file)));
             var configPath = Path.Combine(_dir, "front-host.json");
             File.WriteAllText(configPath, JsonConvert.SerializeObject(Config));
