@@ -57,13 +57,13 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             if (!int.TryParse(syncStr, out sync) || sync < 15)
                 sync = 60;
 
-            string rae;
-            bool raePresent = appSettings.TryGetValue("RemoteAccessEnabled", out rae);
-            rae = (rae ?? string.Empty).Trim();
+            string remoteAccessStr;
+            bool remoteAccessPresent = appSettings.TryGetValue("RemoteAccessEnabled", out remoteAccessStr);
+            remoteAccessStr = (remoteAccessStr ?? string.Empty).Trim();
             // An absent key means enabled. A present key enables only for "true" in any case or
             // "1", so "yes" or an empty value disables.
-            bool remoteAccessEnabled = !raePresent ||
-                string.Equals(rae, "true", StringComparison.OrdinalIgnoreCase) || rae == "1";
+            bool remoteAccessEnabled = !remoteAccessPresent ||
+                string.Equals(remoteAccessStr, "true", StringComparison.OrdinalIgnoreCase) || remoteAccessStr == "1";
 
             string hosts;
             appSettings.TryGetValue("RemoteAccessAllowedHosts", out hosts);

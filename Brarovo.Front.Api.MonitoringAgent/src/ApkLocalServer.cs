@@ -326,7 +326,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             // 192.168.x.x adds 80, 10.x.x.x adds 60, 172.16–172.31 adds 10, other addresses add 0.
             if (IsRfc1918PreferredLan(c.Address)) s += 80;
             else if (IsRfc1918TenDot(c.Address)) s += 60;
-            else if (IsRfc1918CarrierGrade(c.Address)) s += 10;
+            else if (IsRfc1918Block172(c.Address)) s += 10;
             return s;
         }
 
@@ -365,7 +365,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             return b[0] == 10;
         }
 
-        private static bool IsRfc1918CarrierGrade(string ip)
+        private static bool IsRfc1918Block172(string ip)
         {
             byte[] b;
             if (!TryGetIpv4Bytes(ip, out b)) return false;

@@ -226,8 +226,8 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         /// </summary>
         private void ForwardToLeader(ReportAlertRequest req, string selfUnique, HostIdentity host)
         {
-            LeadershipSnapshot l = _leadership.Get();
-            string target = (l == null ? string.Empty : (l.LeaderTerminalId ?? string.Empty)).Trim();
+            LeadershipSnapshot leadership = _leadership.Get();
+            string target = (leadership == null ? string.Empty : (leadership.LeaderTerminalId ?? string.Empty)).Trim();
             if (target.Length == 0)
             {
                 PluginContext.Log.Warn("MonitoringAgent: ReportAlert — нет leaderTerminalId, форвард пропущен");

@@ -70,10 +70,10 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     }
 
                     long id;
-                    using (SqliteCommand id_cmd = connection.CreateCommand())
+                    using (SqliteCommand idCmd = connection.CreateCommand())
                     {
-                        id_cmd.CommandText = "SELECT last_insert_rowid();";
-                        id = Convert.ToInt64(id_cmd.ExecuteScalar());
+                        idCmd.CommandText = "SELECT last_insert_rowid();";
+                        id = Convert.ToInt64(idCmd.ExecuteScalar());
                     }
 
                     // Pruning runs after every insert, so the table holds at most 2000 rows once

@@ -223,16 +223,16 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 sb.Append(chars, 0, chCount);
 
                 var buffer = sb.ToString();
-                var lf = buffer.IndexOf("\r\n", StringComparison.Ordinal);
-                if (lf < 0)
+                var lineEnd = buffer.IndexOf("\r\n", StringComparison.Ordinal);
+                if (lineEnd < 0)
                 {
-                    lf = buffer.IndexOf('\n');
+                    lineEnd = buffer.IndexOf('\n');
                 }
 
-                if (lf >= 0)
+                if (lineEnd >= 0)
                 {
                     // Anything after the first line terminator is discarded.
-                    return buffer.Substring(0, lf).Trim();
+                    return buffer.Substring(0, lineEnd).Trim();
                 }
             }
 

@@ -42,7 +42,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
 
             var tid = (kiosk.SourceTerminalId ?? string.Empty).Trim();
             if (tid.Length == 0)
-                tid = FindTerminalIdByUnique(kiosk.SourceUniqueId, snap, selfUniqueId);
+                tid = FindTerminalIdByUniqueId(kiosk.SourceUniqueId, snap, selfUniqueId);
 
             return TryResolveByTerminalId(tid);
         }
@@ -52,7 +52,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         /// ListKiosks on every other terminal, so this path can be slow. Returns an empty string
         /// when nothing matches.
         /// </summary>
-        private static string FindTerminalIdByUnique(string sourceUniqueId, LeadershipSnapshot snap, string selfUniqueId)
+        private static string FindTerminalIdByUniqueId(string sourceUniqueId, LeadershipSnapshot snap, string selfUniqueId)
         {
             var uid = (sourceUniqueId ?? string.Empty).Trim();
             if (uid.Length == 0) return string.Empty;

@@ -258,7 +258,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             }
 
             var list = new List<SystemDisplayInfo>();
-            var primary = false;
+            var primaryAssigned = false;
             foreach (var g in gpus)
             {
                 // Adapters with a missing, zero or negative resolution are skipped and get no
@@ -279,9 +279,9 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     Width = g.CurrentWidth.Value,
                     Height = g.CurrentHeight.Value,
                     BitsPerPixel = 0,
-                    Primary = !primary
+                    Primary = !primaryAssigned
                 });
-                primary = true;
+                primaryAssigned = true;
             }
 
             return list.ToArray();

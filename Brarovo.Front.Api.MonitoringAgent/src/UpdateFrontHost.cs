@@ -10,7 +10,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
 {
     /// <summary>
     /// Остановка / запуск / kill процесса iikoFront (iikoFront.Net.exe / Main.exe),
-    /// поиск exe — как SspDeployApply + модес 2 (Brarovo.CashServer.Svc).
+    /// поиск exe — как SspDeployApply + режим 2 (Brarovo.CashServer.Svc).
     /// </summary>
     internal static class UpdateFrontHost
     {
@@ -138,14 +138,14 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     if (!IsAlive(snap)) return;
                 }
 
-                var apiSig = UsesCashServer(snap) && IsCashServerRunning()
+                var stateSig = UsesCashServer(snap) && IsCashServerRunning()
                     ? $"{CashServerServiceName} Running"
                     : "процесс Front ещё жив";
                 // A line is logged only when the state text changes, not on every one-second pass.
-                if (!string.Equals(apiSig, lastSig, StringComparison.Ordinal))
+                if (!string.Equals(stateSig, lastSig, StringComparison.Ordinal))
                 {
-                    log?.Invoke($"Ждём смерти iikoFront: {apiSig}");
-                    lastSig = apiSig;
+                    log?.Invoke($"Ждём смерти iikoFront: {stateSig}");
+                    lastSig = stateSig;
                 }
 
                 // Each pass repeats the stop and kill with logging silenced. A StopCashServer
@@ -200,7 +200,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             }
         }
 
-        /// <summary>Нет Front.exe (Main / Net), но есть Brarovo.CashServer.Svc → модес 2.</summary>
+        /// <summary>Нет Front.exe (Main / Net), но есть Brarovo.CashServer.Svc → режим 2.</summary>
         public static bool DetectViaCashServer(UpdateHostLifecycle.Snapshot snap)
         {
             // IikoFrontMode=Agent — приоритет над отсутствием Front.exe.

@@ -89,20 +89,20 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             DateTimeOffset? requireRegisteredAfter = null)
         {
             var details = new List<string>();
-            var active = new List<string>();
+            var errors = new List<string>();
 
             // This single probe checks only the local front host endpoint.
             if (!LocalEndpointProbe.IsFrontHostRunning())
-                active.Add("Front Host не запущен");
+                errors.Add("Front Host не запущен");
             else
                 details.Add("Front Host OK");
 
-            if (active.Count > 0)
+            if (errors.Count > 0)
             {
                 return new Result
                 {
                     Ok = false,
-                    Message = string.Join("; ", active),
+                    Message = string.Join("; ", errors),
                     Details = details,
                 };
             }

@@ -80,9 +80,9 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             const int requiredStableHits = 2;
             while (DateTime.UtcNow < deadline)
             {
-                var uiSsp = !needSsp || IsPlatformRunning(snap.DeployRoots);
-                var uiInt = !needIikoInt || IsIntegrationRunning(snap.DeployRoots);
-                var ok = uiSsp && uiInt;
+                var platformUp = !needSsp || IsPlatformRunning(snap.DeployRoots);
+                var integrationUp = !needIikoInt || IsIntegrationRunning(snap.DeployRoots);
+                var ok = platformUp && integrationUp;
                 if (ok)
                 {
                     stableHits++;
@@ -141,8 +141,8 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 if (!profile.HasDesktopUi)
                 {
                     if (!profile.HasComponent("kioskops")) continue;
-                    var opsHost0 = Path.Combine(root, "KioskOps", "KioskOps.exe");
-                    if (File.Exists(opsHost0)) snap.KioskOpsExePaths.Add(opsHost0);
+                    var opsHostWithoutUi = Path.Combine(root, "KioskOps", "KioskOps.exe");
+                    if (File.Exists(opsHostWithoutUi)) snap.KioskOpsExePaths.Add(opsHostWithoutUi);
                     continue;
                 }
                 foreach (var uiFolder in new[] { "UI", "KioskUI" })
@@ -488,10 +488,10 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                             snap.FrontPids.Add(p.Id);
                             try
                             {
-                                var fn = ProcessImagePath.TryGet(p);
-                                if (!string.IsNullOrEmpty(fn) && File.Exists(fn)
-                                    && !snap.FrontExePaths.Contains(fn))
-                                    snap.FrontExePaths.Add(fn);
+                                var imagePath = ProcessImagePath.TryGet(p);
+                                if (!string.IsNullOrEmpty(imagePath) && File.Exists(imagePath)
+                                    && !snap.FrontExePaths.Contains(imagePath))
+                                    snap.FrontExePaths.Add(imagePath);
                             }
                             catch { }
                         }
@@ -508,7 +508,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             // Preferred Front exes lying beside a captured one are added even if they are not
             // running. Example: a running C:\F\Brarovo.Front.Api.Host.exe with
             // C:\F\braratroFront.Net.exe on disk yields both paths.
-            var exeDirs = new List<string>();
+            var siblingFrontExes = new List<string>();
             foreach (var p in snap.FrontExePaths)
             {
                 var d = Path.GetDirectoryName(p);
@@ -516,11 +516,11 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 foreach (var name in new[] { "braratroFront.Net.exe", "Brarovo.Front.Main.exe", "Brarovo.Front.exe" })
                 {
                     var candidate = Path.Combine(d, name);
-                    if (File.Exists(candidate)) exeDirs.Add(candidate);
+                    if (File.Exists(candidate)) siblingFrontExes.Add(candidate);
                 }
             }
-            if (exeDirs.Count > 0)
-                snap.FrontExePaths = snap.FrontExePaths.Concat(exeDirs).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            if (siblingFrontExes.Count > 0)
+                snap.FrontExePaths = snap.FrontExePaths.Concat(siblingFrontExes).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         private static void WaitUntilServiceRunning(ServiceController sc, string name, Action<string> log)

@@ -192,9 +192,9 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             if (!name.StartsWith("BraratroKiosk_Update_", StringComparison.OrdinalIgnoreCase))
                 return null;
             string rest = name.Substring("BraratroKiosk_Update_".Length);
-            int fd = rest.IndexOf("-front-", StringComparison.OrdinalIgnoreCase);
-            if (fd > 0)
-                return rest.Substring(0, fd);
+            int front = rest.IndexOf("-front-", StringComparison.OrdinalIgnoreCase);
+            if (front > 0)
+                return rest.Substring(0, front);
             int win = rest.IndexOf("_win-", StringComparison.OrdinalIgnoreCase);
             if (win > 0)
                 rest = rest.Substring(0, win);

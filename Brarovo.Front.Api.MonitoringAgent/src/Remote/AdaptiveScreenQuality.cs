@@ -23,8 +23,8 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core.Remote
         const int SlowFramesToDegrade = 2;
         const int FastFramesToImprove = 12;
 
-        int _slow;
-        int _fast;
+        int _slowFrames;
+        int _fastFrames;
 
         public AdaptiveScreenQuality(int quality, int maxWidth, int fps)
         {
@@ -68,8 +68,8 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core.Remote
             MaxWidth = maxWidth;
             Fps = CeilingFps;
 
-            _slow = 0;
-            _fast = 0;
+            _slowFrames = 0;
+            _fastFrames = 0;
         }
 
         /// <summary>
@@ -86,25 +86,25 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core.Remote
             // above 750 ms and fast below 200 ms.
             if (send > Math.Max(interval * 1.5, SlowSendMs))
             {
-                _fast = 0;
-                if (++_slow >= SlowFramesToDegrade)
+                _fastFrames = 0;
+                if (++_slowFrames >= SlowFramesToDegrade)
                 {
-                    _slow = 0;
+                    _slowFrames = 0;
                     return Degrade();
                 }
             }
             else
             {
-                _slow = 0;
+                _slowFrames = 0;
 
-                if (send < Math.Max(interval * 0.4, FastSendMs) && ++_fast >= FastFramesToImprove)
+                if (send < Math.Max(interval * 0.4, FastSendMs) && ++_fastFrames >= FastFramesToImprove)
                 {
-                    _fast = 0;
+                    _fastFrames = 0;
                     return Improve();
                 }
                 if (send >= Math.Max(interval * 0.4, FastSendMs))
                 {
-                    _fast = 0;
+                    _fastFrames = 0;
                 }
             }
 

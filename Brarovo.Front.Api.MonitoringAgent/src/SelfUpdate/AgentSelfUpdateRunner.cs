@@ -46,8 +46,8 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core.SelfUpdate
             // failed; the rest come from Run.
             if (job == null) return 2;
 
-            if (!TryLock(job, out var locked)) return 4; // другой обновлятор этого агента уже работает, этот не вмешивается
-            using (locked)
+            if (!TryLock(job, out var lockStream)) return 4; // другой обновлятор этого агента уже работает, этот не вмешивается
+            using (lockStream)
             {
                 ISelfUpdateHost host;
                 try
@@ -98,8 +98,8 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core.SelfUpdate
 
             // This branch returns without Disarm, so the scheduled task keeps firing and retries
             // once the lock is free.
-            if (!TryLock(job, out var locked)) return 0; // обновлятор ещё работает: он сам знает, что с агентом и Front
-            using (locked)
+            if (!TryLock(job, out var lockStream)) return 0; // обновлятор ещё работает: он сам знает, что с агентом и Front
+            using (lockStream)
             {
                 var snap = SelfUpdateFiles.Read<UpdateHostLifecycle.Snapshot>(SnapshotPath(job));
                 snap?.FrontPids.Clear(); // снимок — о состоянии ДО обновления; сейчас Front ищут по имени процесса
@@ -201,8 +201,8 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core.SelfUpdate
             {
                 if (!System.IO.File.Exists(System.IO.Path.Combine(job.StagingDir, "Brarovo.Front.Api.MonitoringAgent.dll")))
                     throw new System.InvalidOperationException("в пакете нет Brarovo.Front.Api.MonitoringAgent.dll");
-                if (!host.CanStart(out var undecidable))
-                    throw new System.InvalidOperationException("обновление отменено, Front не останавливали: " + undecidable);
+                if (!host.CanStart(out var reason))
+                    throw new System.InvalidOperationException("обновление отменено, Front не останавливали: " + reason);
 
                 // Страховка ставится ДО стопа Front
                 recovery?.Arm(log);

@@ -174,7 +174,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Ui
             grid.Children.Add(listSurface);
 
             var detailSurface = MakeSurface();
-            var detailStack = new DockPanel { Margin = new Thickness(18) };
+            var detailDock = new DockPanel { Margin = new Thickness(18) };
 
             _detailBadge = new TextBlock
             {
@@ -251,11 +251,11 @@ namespace Brarovo.Front.Api.MonitoringAgent.Ui
             });
             detailTop.Children.Add(SectionLabel("Команды"));
             DockPanel.SetDock(detailTop, Dock.Top);
-            detailStack.Children.Add(detailTop);
+            detailDock.Children.Add(detailTop);
 
             _commands = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
-            detailStack.Children.Add(MakeDarkScrollViewer(_commands));
-            detailSurface.Child = detailStack;
+            detailDock.Children.Add(MakeDarkScrollViewer(_commands));
+            detailSurface.Child = detailDock;
             Grid.SetColumn(detailSurface, 2);
             grid.Children.Add(detailSurface);
 
