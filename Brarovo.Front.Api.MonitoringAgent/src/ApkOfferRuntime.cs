@@ -102,8 +102,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 _meta = null;
 
                 // Only a dropped package counts here. Saved metadata alone is not enough.
-                var dropped = ApkOfferStore.TrySyncFromDroppedApk();
-                var meta = dropped;
+                var meta = ApkOfferStore.TrySyncFromDroppedApk();
                 if (meta == null || string.IsNullOrWhiteSpace(meta.Sha256) ||
                     !System.IO.File.Exists(ApkOfferStore.ApkPath))
                     return EnsureApkOfferResponse.Fail("no_apk");

@@ -223,7 +223,6 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     // them or none. First, a new monitoring id whose plugin path already belongs
                     // to a stored row takes over that row. Then the row is written. Last, any
                     // other rows with the same path are removed.
-                    var incomingMonitoringId = monitoringId;
                     isNew = !Exists(connection, tx, monitoringId);
 
                     if (isNew)
@@ -240,14 +239,13 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                             null);
                         if (!string.IsNullOrEmpty(migrateFromId))
                         {
-                            if (!string.Equals(migrateFromId, incomingMonitoringId, StringComparison.OrdinalIgnoreCase))
+                            if (!string.Equals(migrateFromId, monitoringId, StringComparison.OrdinalIgnoreCase))
                             {
-                                MigrateMonitoringId(connection, tx, migrateFromId, incomingMonitoringId);
+                                MigrateMonitoringId(connection, tx, migrateFromId, monitoringId);
                             }
 
                             // After migration a row with the incoming id exists, so the UPDATE
                             // branch below rewrites it and the response reports isNew = false.
-                            monitoringId = incomingMonitoringId;
                             isNew = false;
                         }
                     }

@@ -82,8 +82,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             {
                 var platformUp = !needSsp || IsPlatformRunning(snap.DeployRoots);
                 var integrationUp = !needIikoInt || IsIntegrationRunning(snap.DeployRoots);
-                var ok = platformUp && integrationUp;
-                if (ok)
+                if (platformUp && integrationUp)
                 {
                     stableHits++;
                     if (stableHits >= requiredStableHits)
@@ -565,7 +564,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     using (var sc = new ServiceController(name))
                     {
                         sc.Refresh();
-                        var _ = sc.Status;
+                        _ = sc.Status;
                         return true;
                     }
                 }
@@ -643,7 +642,6 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
 
         private static bool AnyDeployRuntimeAlive(Snapshot snap)
         {
-            string _;
             return TryGetDeployBlocker(snap, out _);
         }
 

@@ -469,8 +469,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         /// <summary>Откат вне Front: Updater.exe subprocess script-file restore → resume на свежем Front.</summary>
         private bool HandOffRestoreToUpdater(JobState job, CloudAgentClient client, UpdateJobFile fileFromDisk, string reason)
         {
-            var backup = fileFromDisk?.BackupDir ?? job.Result?.BackupDir;
-            var backupDir = backup;
+            var backupDir = fileFromDisk?.BackupDir ?? job.Result?.BackupDir;
             if (string.IsNullOrWhiteSpace(backupDir))
                 backupDir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),

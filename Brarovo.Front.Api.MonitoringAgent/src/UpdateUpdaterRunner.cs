@@ -453,7 +453,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
         private static void TryEmergencyRestore(
             UpdateJobFile job,
             string jobPath,
-            UpdateHostLifecycle.Snapshot? lifecycle,
+            UpdateHostLifecycle.Snapshot? snap,
             string? backupRoot,
             List<Tuple<string, string>> roots,
             bool isRestore)
@@ -463,7 +463,6 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 return;
             }
 
-            var snap = lifecycle;
             try
             {
                 Append(job, "rolled_back", true, "Updater: откат после ошибки apply…");

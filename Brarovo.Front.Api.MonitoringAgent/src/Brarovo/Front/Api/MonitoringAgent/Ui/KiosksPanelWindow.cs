@@ -545,8 +545,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Ui
 
             for (var i = 0; i < _kiosks.Count; i++)
             {
-                var index = i;
-                var card = BuildKioskCard(labels[i], _kiosks[i], index);
+                var card = BuildKioskCard(labels[i], _kiosks[i], i);
                 _cardBorders.Add(card);
                 _kioskCards.Children.Add(card);
             }
@@ -1564,7 +1563,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Ui
                     FontWeight = FontWeights.SemiBold
                 }
             });
-            DockPanel.SetDock(header.Children[0] as System.Windows.UIElement, Dock.Right);
+            DockPanel.SetDock(header.Children[0], Dock.Right);
 
             var titles = new StackPanel();
             titles.Children.Add(new TextBlock
