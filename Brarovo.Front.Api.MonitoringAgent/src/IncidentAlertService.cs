@@ -269,7 +269,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             try
             {
                 PluginContext.Operations.CallExternalOperation<string, string>(
-                    21142018,
+                    MonitoringAgentOps.PluginModuleId,
                     "KioskMonitoringAgent",
                     "ReportAlert",
                     payload,

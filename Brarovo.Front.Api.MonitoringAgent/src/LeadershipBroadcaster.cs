@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Brarovo.Front.Api.Data.Organization;
+using Brarovo.Front.Api.MonitoringAgent.Contracts;
 
 namespace Brarovo.Front.Api.MonitoringAgent.Core
 {
@@ -112,7 +113,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             try
             {
                 var resp = PluginContext.Operations.CallExternalOperation<string, string>(
-                    21142018,
+                    MonitoringAgentOps.PluginModuleId,
                     "KioskMonitoringAgent",
                     "AnnounceLeadership",
                     payload,

@@ -344,7 +344,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
 
         /// <summary>Все инциденты HQ: локально + с Front-peers (главный агент).</summary>
         internal List<IncidentDto> CollectEnterpriseIncidents(
-            int limit = 100,
+            int limit = IncidentStore.DefaultListLimit,
             bool activeOnly = false,
             string kioskId = null,
             string monitoringId = null)
@@ -352,7 +352,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             // A limit of zero or below falls back to 100.
             if (limit <= 0)
             {
-                limit = 100;
+                limit = IncidentStore.DefaultListLimit;
             }
 
             var kid = (kioskId ?? string.Empty).Trim();

@@ -53,7 +53,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             try
             {
                 raw = PluginContext.Operations.CallExternalOperation<string, string>(
-                    21142018,
+                    MonitoringAgentOps.PluginModuleId,
                     "KioskMonitoringAgent",
                     "DeviceStatus",
                     payload,

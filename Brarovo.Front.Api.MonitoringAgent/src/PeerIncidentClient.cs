@@ -68,7 +68,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     }
 
                     var raw = PluginContext.Operations.CallExternalOperation<string, string>(
-                        21142018,
+                        MonitoringAgentOps.PluginModuleId,
                         "KioskMonitoringAgent",
                         "ListIncidents",
                         requestPayload,

@@ -39,7 +39,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             try
             {
                 response = PluginContext.Operations.CallExternalOperation<string, string>(
-                    21142018,
+                    MonitoringAgentOps.PluginModuleId,
                     "KioskMonitoringAgent",
                     operation,
                     Core.AgentJson.Serialize(request),

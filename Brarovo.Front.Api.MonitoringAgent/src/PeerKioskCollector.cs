@@ -145,7 +145,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 try
                 {
                     var response = PluginContext.Operations.CallExternalOperation<string, string>(
-                        21142018,
+                        MonitoringAgentOps.PluginModuleId,
                         "KioskMonitoringAgent",
                         "ListKiosks",
                         "{}",
@@ -317,7 +317,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             try
             {
                 var response = PluginContext.Operations.CallExternalOperation<string, string>(
-                    21142018,
+                    MonitoringAgentOps.PluginModuleId,
                     "KioskMonitoringAgent",
                     "GetLeadership",
                     "{}",
@@ -422,7 +422,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             try
             {
                 var response = PluginContext.Operations.CallExternalOperation<string, string>(
-                    21142018,
+                    MonitoringAgentOps.PluginModuleId,
                     "KioskMonitoringAgent",
                     "ListKiosks",
                     "{}",

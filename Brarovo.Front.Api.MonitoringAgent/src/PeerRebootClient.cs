@@ -26,7 +26,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             try
             {
                 response = PluginContext.Operations.CallExternalOperation<string, string>(
-                    21142018,
+                    MonitoringAgentOps.PluginModuleId,
                     "KioskMonitoringAgent",
                     "RebootTerminal",
                     request,

@@ -61,12 +61,12 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 if (last.Ok)
                 {
                     consecutiveOk++;
-                    if (consecutiveOk >= 2)
+                    if (consecutiveOk >= UpdateInfraHealthcheck.StableOkNeeded)
                     {
                         log?.Invoke($"Services OK стабильно ×{consecutiveOk} (попытка {attempt}): {last.Message}");
                         return last;
                     }
-                    log?.Invoke($"Services OK {consecutiveOk}/{2} (попытка {attempt}): {last.Message}");
+                    log?.Invoke($"Services OK {consecutiveOk}/{UpdateInfraHealthcheck.StableOkNeeded} (попытка {attempt}): {last.Message}");
                 }
                 else
                 {

@@ -11,7 +11,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
     internal static class UpdateInfraHealthcheck
     {
         /// <summary>Подтверждающих OK-проверок подряд.</summary>
-        private const int StableOkNeeded = 2;
+        internal const int StableOkNeeded = 2;
         /// <summary>Повторов TCP-пробы в одном цикле (защита от разового ложного сбоя).</summary>
         private const int TcpAttemptsPerProbe = 3;
 

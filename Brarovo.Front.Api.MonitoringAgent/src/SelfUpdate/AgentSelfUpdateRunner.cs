@@ -805,7 +805,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core.SelfUpdate
         /// <summary>
         /// Default wait is 420 s, which is 7 minutes.
         /// </summary>
-        public int WaitAliveSeconds { get; set; } = 420;
+        public int WaitAliveSeconds { get; set; } = SelfUpdateFiles.DefaultWaitAliveSeconds;
     }
 
     /// <summary>Итог обновления агента, записывается в <see cref="SelfUpdateJob.ResultPath"/>.</summary>
