@@ -1,10 +1,8 @@
 using System;
 using System.Configuration;
-using System.Data.Common;
 using System.IO;
 using System.Reflection;
 using Microsoft.Data.Sqlite;
-using Brarovo.Front.Api.MonitoringAgent.Core;
 
 namespace Brarovo.Front.Api.MonitoringAgent.Core
 {

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Brarovo.Front.Api.MonitoringAgent.Contracts;
 

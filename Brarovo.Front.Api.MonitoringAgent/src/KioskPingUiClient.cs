@@ -1,5 +1,3 @@
-using System;
-
 namespace Brarovo.Front.Api.MonitoringAgent.Core
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace Brarovo.Front.Api.MonitoringAgent.Core

@@ -1,7 +1,3 @@
-using Newtonsoft.Json;
-
-using Brarovo.Front.Api.MonitoringAgent.Contracts;
-
 namespace Brarovo.Front.Api.MonitoringAgent.Core
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.MonitoringAgent.Contracts;
 
 namespace Brarovo.Front.Api.MonitoringAgent.Core

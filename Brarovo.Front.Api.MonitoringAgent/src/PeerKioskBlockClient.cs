@@ -1,6 +1,4 @@
 using System;
-using Newtonsoft.Json.Linq;
-using Brarovo.Front.Api;
 using Brarovo.Front.Api.MonitoringAgent.Contracts;
 using Brarovo.Front.Api.Data.Organization;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.MonitoringAgent.Contracts;
 

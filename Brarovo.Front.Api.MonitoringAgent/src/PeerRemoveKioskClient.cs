@@ -1,7 +1,5 @@
 using System;
 using Newtonsoft.Json.Linq;
-using Brarovo.Front.Api;
-using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.MonitoringAgent.Contracts;
 
 namespace Brarovo.Front.Api.MonitoringAgent.Core

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Organization;
-using Brarovo.Front.Api.MonitoringAgent.Contracts;
 
 namespace Brarovo.Front.Api.MonitoringAgent.Core
 {

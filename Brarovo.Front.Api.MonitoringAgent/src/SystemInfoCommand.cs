@@ -1,5 +1,3 @@
-using Brarovo.Front.Api.MonitoringAgent.Contracts;
-
 namespace Brarovo.Front.Api.MonitoringAgent.Core
 {
     internal static class SystemInfoCommand

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Brarovo.Front.Api.MonitoringAgent.Contracts;
 
 namespace Brarovo.Front.Api.MonitoringAgent.Core
 {
