@@ -86,17 +86,23 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
 
         /// <summary>
         /// Turns any bind failure into null after replacing the listener, so Start can retry
-        /// another port: a failed Start leaves an HttpListener closed for good.
+        /// another port.
         /// </summary>
         private string TryBind(int port, string lan)
         {
             try { return Bind(port, lan); }
             catch
             {
-                try { _listener.Close(); } catch { }
-                _listener = new HttpListener();
+                ReplaceListener();
                 return null;
             }
+        }
+
+        /// <summary>A failed Start leaves an HttpListener closed for good, so each retry gets a new one.</summary>
+        private void ReplaceListener()
+        {
+            try { _listener.Close(); } catch { }
+            _listener = new HttpListener();
         }
 
         /// <summary>
@@ -118,8 +124,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 }
                 catch
                 {
-                    try { _listener.Close(); } catch { }
-                    _listener = new HttpListener();
+                    ReplaceListener();
                 }
             }
             try
@@ -134,8 +139,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
             }
             catch
             {
-                try { _listener.Close(); } catch { }
-                _listener = new HttpListener();
+                ReplaceListener();
             }
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             _listener.Start();

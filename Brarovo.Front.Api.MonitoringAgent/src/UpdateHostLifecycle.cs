@@ -740,11 +740,9 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                     {
                         var imagePath = ProcessImagePath.TryGet(p);
                         if (string.IsNullOrEmpty(imagePath)) continue;
-                        // The separator keeps a sibling deploy such as "Kiosk-demo" from counting as
-                        // under "Kiosk".
                         foreach (var root in roots)
                         {
-                            if (imagePath.StartsWith(root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                            if (IsUnderRoot(imagePath, root))
                                 return true;
                         }
                     }
@@ -752,6 +750,12 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                 catch { }
             }
             return false;
+        }
+
+        /// <summary>The separator keeps a sibling deploy such as "Kiosk-demo" from counting as under "Kiosk".</summary>
+        private static bool IsUnderRoot(string path, string root)
+        {
+            return path.StartsWith(root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         private static void KillProcessesUnder(string dir, string processName, Action<string> log)
@@ -769,7 +773,7 @@ namespace Brarovo.Front.Api.MonitoringAgent.Core
                         var path = ProcessImagePath.TryGet(p);
                         // A process whose image path cannot be read, or that lies in a sibling folder
                         // such as "KioskOps-old", is never killed here.
-                        if (path == null || !path.StartsWith(root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                        if (path == null || !IsUnderRoot(path, root))
                             continue;
                         log?.Invoke("kill " + processName + " PID " + p.Id + " (" + path + ")");
                         p.Kill();
